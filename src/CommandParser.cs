@@ -49,7 +49,6 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
             if(!ValidateXml(commandStr))
             {
                 ServiceTracer.TraceError("xml command validation error!");
-                SendErrorResponse();
                 return false;
             }
 

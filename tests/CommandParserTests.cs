@@ -68,7 +68,7 @@ namespace SVCCOACommLibManaged.Tests
             Assert.False(new CommandParser(withInterpreter ? interpreter : null, responder).Execute(message));
 
             Assert.Empty(interpreter.Commands);
-            var answer = responder.Answers.Last();
+            var answer = Assert.Single(responder.Answers);
             Assert.Equal("Error", answer.Key.name);
             Assert.False(answer.Value);
         }
