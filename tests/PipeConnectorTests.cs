@@ -1,0 +1,86 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Text;
+using System.Threading.Tasks;
+using Siemens.VirtualCommisioning.SVCCOA;
+using Siemens.VirtualCommisioning.SVCCOACommLibManaged;
+using Xunit;
+
+namespace SVCCOACommLibManaged.Tests
+{
+    public class PipeConnectorTests
+    {
+        //! answers each command through the connector, as a caller's interpreter does
+        private class AnsweringInterpreter : ICommandInterpreter
+        {
+            public SVCCPipeConnector Connector;
+
+            public bool InterpretCommand(command cmd)
+            {
+                return Connector.Send("<command name=\"" + cmd.name + "Done\" />");
+            }
+        }
+
+        private static SVCCPipeConnector NewConnector(string pipeName)
+        {
+            var interpreter = new AnsweringInterpreter();
+            // a small stream buffer: the server reads each command in several parts
+            interpreter.Connector = new SVCCPipeConnector(new CommandParser(interpreter, new RecordingResponder()), pipeName, 4096, 8);
+            return interpreter.Connector;
+        }
+
+        private static string Exchange(string pipeName, string request)
+        {
+            var exchange = Task.Run(() =>
+            {
+                using (var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+                {
+                    client.Connect(5000);
+                    client.ReadMode = PipeTransmissionMode.Message;
+                    var bytes = Encoding.Unicode.GetBytes(request);
+                    client.Write(bytes, 0, bytes.Length);
+
+                    var answer = new MemoryStream();
+                    var buffer = new byte[16];
+                    do
+                    {
+                        answer.Write(buffer, 0, client.Read(buffer, 0, buffer.Length));
+                    }
+                    while (!client.IsMessageComplete);
+                    return Encoding.Unicode.GetString(answer.ToArray());
+                }
+            });
+            Assert.True(exchange.Wait(10000), "no answer in time");
+            return exchange.Result;
+        }
+
+        [Fact]
+        public void ClientsAreServedOneAfterAnother()
+        {
+            var pipeName = "svccoa_test_" + Guid.NewGuid().ToString("N");
+            var connector = NewConnector(pipeName);
+
+            Assert.True(connector.Listen());
+            Assert.Equal("<command name=\"MoveDone\" />", Exchange(pipeName, CommandParserTests.ValidCommand));
+            Assert.Equal("<command name=\"MoveDone\" />", Exchange(pipeName, CommandParserTests.ValidCommand));
+            Assert.True(connector.RequestStop());
+        }
+
+        [Fact]
+        public void StopWhileWaitingForClient()
+        {
+            var pipeName = "svccoa_test_" + Guid.NewGuid().ToString("N");
+            var connector = NewConnector(pipeName);
+
+            Assert.True(connector.Listen());
+            Assert.False(connector.Send("<command name=\"Unasked\" />"));
+            Assert.True(connector.RequestStop());
+
+            using (var client = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+            {
+                Assert.Throws<TimeoutException>(() => client.Connect(200));
+            }
+        }
+    }
+}
