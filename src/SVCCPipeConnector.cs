@@ -273,6 +273,7 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
             catch(System.IO.IOException ex)
             {
                 ServiceTracer.TraceError("IOException: {0}",ex.ToString());
+                RebuildPipeAndBeginWaitForRequest();
                 return;
             }
 

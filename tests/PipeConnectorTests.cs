@@ -1,8 +1,11 @@
 using System;
 using System.IO;
 using System.IO.Pipes;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using Mono.Unix;
 using Siemens.VirtualCommisioning.SVCCOA;
 using Siemens.VirtualCommisioning.SVCCOACommLibManaged;
 using Xunit;
@@ -55,6 +58,25 @@ namespace SVCCOACommLibManaged.Tests
             return exchange.Result;
         }
 
+        //! clients that connect and go away at once, some before the server has taken them on (the stand-in's socket)
+        private static void ConnectAndDrop(string pipeName)
+        {
+            for (int i = 0; i < 10; i++)
+            {
+                using (var socket = PipeStream.NewSocket())
+                {
+                    try
+                    {
+                        socket.Connect(new UnixEndPoint(PipeStream.SocketPath(pipeName)));
+                    }
+                    catch (SocketException)
+                    {
+                    }
+                }
+                Thread.Sleep(20);
+            }
+        }
+
         [Fact]
         public void ClientsAreServedOneAfterAnother()
         {
@@ -62,6 +84,7 @@ namespace SVCCOACommLibManaged.Tests
             var connector = NewConnector(pipeName);
 
             Assert.True(connector.Listen());
+            ConnectAndDrop(pipeName);
             Assert.Equal("<command name=\"MoveDone\" />", Exchange(pipeName, CommandParserTests.ValidCommand));
             Assert.Equal("<command name=\"MoveDone\" />", Exchange(pipeName, CommandParserTests.ValidCommand));
             Assert.True(connector.RequestStop());
