@@ -29,7 +29,7 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
 
             ServiceTracer.TraceInfo("execute command parser");
 
-            ServiceTracer.TraceInfo("command: " + command);
+            ServiceTracer.TraceInfo("command: {0}", command);
 
             return ParseAndExecuteCommand(command);
         }

@@ -114,7 +114,7 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
                 return reader;
             }
 
-            ServiceTracer.TraceInfo("Read: " + request);
+            ServiceTracer.TraceInfo("Read: {0}", request);
 
             return new VCResult<string>(request, true);
         }
@@ -163,7 +163,7 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
             try
             {
                 _ioStream.Write(buffer, 0, byteCountVal);
-                ServiceTracer.TraceInfo("Write:" + FromByteString(buffer, byteCountVal));
+                ServiceTracer.TraceInfo("Write:{0}", FromByteString(buffer, byteCountVal));
             }
             catch (System.ArgumentException ex)
             {

@@ -86,6 +86,8 @@ namespace SVCCOACommLibManaged.Tests
             Assert.True(connector.Listen());
             ConnectAndDrop(pipeName);
             Assert.Equal("<command name=\"MoveDone\" />", Exchange(pipeName, CommandParserTests.ValidCommand));
+            // braces are text, not trace format items
+            Assert.Equal("<command name=\"{Move}Done\" />", Exchange(pipeName, "<command name=\"{Move}\" />"));
             Assert.Equal("<command name=\"MoveDone\" />", Exchange(pipeName, CommandParserTests.ValidCommand));
             Assert.True(connector.RequestStop());
         }
