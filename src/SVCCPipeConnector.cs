@@ -69,9 +69,7 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
                 return false;
             }
 
-            _streamConverter.WriteString(response);
-
-            return true;
+            return _streamConverter.WriteString(response).Succeeded;
         }
 
         #endregion Public Methods

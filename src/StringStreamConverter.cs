@@ -155,9 +155,11 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
                 return byteCount;
             }
 
+            // at most 65535 bytes a write, in whole UTF-16 characters
             if (byteCountVal > 65535)
             {
-                byteCountVal = 65535;
+                ServiceTracer.TraceError("Content too long, cut to 65534 bytes!");
+                byteCountVal = 65534;
             }
 
             try
@@ -186,7 +188,7 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
                 return byteCount;
             }
 
-            return new VCResult<int>(byteCountVal, true);
+            return new VCResult<int>(byteCountVal, byteCountVal == buffer.Length);
         }
 
         #endregion

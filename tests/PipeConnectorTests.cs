@@ -88,6 +88,9 @@ namespace SVCCOACommLibManaged.Tests
             Assert.Equal("<command name=\"MoveDone\" />", Exchange(pipeName, CommandParserTests.ValidCommand));
             // braces are text, not trace format items
             Assert.Equal("<command name=\"{Move}Done\" />", Exchange(pipeName, "<command name=\"{Move}\" />"));
+            // an answer longer than one pipe write is cut at a whole character
+            var longName = new string('a', 40000);
+            Assert.Equal(("<command name=\"" + longName + "Done\" />").Substring(0, 32767), Exchange(pipeName, "<command name=\"" + longName + "\" />"));
             Assert.Equal("<command name=\"MoveDone\" />", Exchange(pipeName, CommandParserTests.ValidCommand));
             Assert.True(connector.RequestStop());
         }
