@@ -275,9 +275,11 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
                 return;
             }
 
-            while (_pipeServer != null && _pipeServer.IsConnected) 
+            var pipeServer = _pipeServer;
+
+            while (pipeServer != null && pipeServer.IsConnected) 
             {
-                _streamConverter = new StringStreamConverter(_pipeServer, _streamBuffSize);
+                _streamConverter = new StringStreamConverter(pipeServer, _streamBuffSize);
 
                 var request = _streamConverter.ReadString();
 
