@@ -2,6 +2,7 @@ using System;
 using System.IO.Pipes;
 using System.Security.Principal;
 using System.Security.AccessControl;
+using System.Threading;
 using Siemens.VirtualCommisioning.Utilities;
 
 namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
@@ -169,7 +170,7 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
                 return false;
             }
 
-            if(!_pipeAccessSemaphore.Lock(-1))
+            if(!_pipeAccessSemaphore.Lock(Timeout.Infinite))
             {
                 ServiceTracer.TraceError("Lock failed!");
                 return false;

@@ -43,7 +43,7 @@ namespace Siemens.VirtualCommisioning.Utilities
             return true;
         }
 
-        //! timeout in milliseconds, -1 waits for ever
+        //! timeout in milliseconds, Timeout.Infinite waits for ever
         public bool Lock(int timeout)
         {
             try
