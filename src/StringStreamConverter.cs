@@ -23,18 +23,18 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
 
         public VCResult<string> ReadString()
         {
-            var reader = new VCResult<string>();
+            var readResult = new VCResult<string>();
 
             if (_ioStream == null)
             {
                 ServiceTracer.TraceError("No stream object!");
-                return reader;
+                return readResult;
             }
 
             if (_streamEncoding == null)
             {
                 ServiceTracer.TraceError("No encoding object!");
-                return reader;
+                return readResult;
             }
 
             var ms = new MemoryStream();
@@ -55,37 +55,37 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
             catch (System.ArgumentNullException ex)
             {
                 ServiceTracer.TraceError("ArgumentNullException: " + ex.ToString());
-                return reader;
+                return readResult;
             }
             catch (System.NotSupportedException ex)
             {
                 ServiceTracer.TraceError("NotSupportedException: " + ex.ToString());
-                return reader;
+                return readResult;
             }
             catch (System.ArgumentOutOfRangeException ex)
             {
                 ServiceTracer.TraceError("ArgumentOutOfRangeException: " + ex.ToString());
-                return reader;
+                return readResult;
             }
             catch (System.ArgumentException ex)
             {
                 ServiceTracer.TraceError("ArgumentException: " + ex.ToString());
-                return reader;
+                return readResult;
             }
             catch (System.IO.IOException ex)
             {
                 ServiceTracer.TraceError("IOException: " + ex.ToString());
-                return reader;
+                return readResult;
             }
             catch (System.ObjectDisposedException ex)
             {
                 ServiceTracer.TraceError("ObjectDisposedException: " + ex.ToString());
-                return reader;
+                return readResult;
             }
             catch (System.InvalidOperationException ex)
             {
                 ServiceTracer.TraceError("InvalidOperationException: " + ex.ToString());
-                return reader;
+                return readResult;
             }
 
             string request;
@@ -96,22 +96,22 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
             catch (System.ArgumentException ex)
             {
                 ServiceTracer.TraceError("ArgumentException: " + ex.ToString());
-                return reader;
+                return readResult;
             }
             catch (System.NotSupportedException ex)
             {
                 ServiceTracer.TraceError("NotSupportedException: " + ex.ToString());
-                return reader;
+                return readResult;
             }
             catch (System.IO.IOException ex)
             {
                 ServiceTracer.TraceError("IOException: " + ex.ToString());
-                return reader;
+                return readResult;
             }
             catch (System.ObjectDisposedException ex)
             {
                 ServiceTracer.TraceError("ObjectDisposedException: " + ex.ToString());
-                return reader;
+                return readResult;
             }
 
             ServiceTracer.TraceInfo("Read: {0}", request);
@@ -197,30 +197,30 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
 
         private string FromByteString(byte[] buffer, int count)
         {
-            string errorStr = "<Convert error>";
+            string result = "<Convert error>";
 
             if (_streamEncoding == null)
             {
                 ServiceTracer.TraceError("No encoding object!");
-                return errorStr;
+                return result;
             }
 
             if (buffer == null || count <= 0)
             {
                 ServiceTracer.TraceError("Invalid input!");
-                return errorStr;
+                return result;
             }
 
             try
             {
-                errorStr = _streamEncoding.GetString(buffer, 0, count);
+                result = _streamEncoding.GetString(buffer, 0, count);
             }
             catch (System.ArgumentException ex)
             {
                 ServiceTracer.TraceError("ArgumentException: " + ex.ToString());
             }
 
-            return errorStr;
+            return result;
         }
 
         #endregion
