@@ -403,8 +403,8 @@ namespace Siemens.VirtualCommisioning.SVCCOACommLibManaged
                 return semaphoreName;
             }
 
-            var securityString = @"Global\" + pipeName + CommLibManagedDefinitions.vcCommLibPipeReadyObjectNamePostfix;
-            return new VCResult<string>(securityString, true);
+            var globalSemaphoreName = @"Global\" + pipeName + CommLibManagedDefinitions.vcCommLibPipeReadyObjectNamePostfix;
+            return new VCResult<string>(globalSemaphoreName, true);
         }
 
         private void OnReceivingData(string data)
